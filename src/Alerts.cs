@@ -30,7 +30,8 @@ namespace MediaCenter.AddIn
         }
         private HostControl m_hcControl;
         private CCU_UIMgr.CCCU_UIManagerClass m_UImgr;
-        private string[] m_args;
+        [ThreadStatic] //each alert's worker thread keeps the data of its own message
+        private static string[] m_args;
         private System.Diagnostics.EventLog m_EventLog;
         private System.Threading.Thread m_HandleAlertThread;
         private bool m_Init;
@@ -86,6 +87,10 @@ namespace MediaCenter.AddIn
                 m_Init = true;
             }
             catch (COMException e)
+            {
+                HandleError(e.Message);
+            }
+            catch (System.Security.SecurityException e)
             {
                 HandleError(e.Message);
             }
@@ -152,7 +157,8 @@ namespace MediaCenter.AddIn
                         //store the Data to process in the thread which will be createds
                         if(m_args.Length != 0)
                         {
-                            m_HandleAlertThread = new Thread(new ThreadStart(ProcessAlertData));
+                            string[] args = m_args;
+                            m_HandleAlertThread = new Thread(delegate() { m_args = args; ProcessAlertData(); });
                             m_HandleAlertThread.Start();
                         }
                         else
@@ -191,7 +197,7 @@ namespace MediaCenter.AddIn
             }
             try
             {
-                m_HandleAlertThread.Abort();
+                System.Threading.Thread.CurrentThread.Abort();
             }
             catch (System.Exception ex)
             {
@@ -230,7 +236,7 @@ namespace MediaCenter.AddIn
 
             try
             {
-                m_HandleAlertThread.Abort();
+                System.Threading.Thread.CurrentThread.Abort();
             }
             catch (System.Exception e)
             {

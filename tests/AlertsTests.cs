@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -66,6 +67,34 @@ public class AlertsTests : IDisposable
         Assert.True(WaitFor(() => Printed.Contains("NavigateToPage ExtensibilityURL http://example.com/1")), Printed);
         Assert.Contains("Dialog: Title", Printed);
         Assert.DoesNotContain("IsPopUp", Printed);
+    }
+
+    // Answers a dialog only when the test gives the line, so that a first dialog is still open when the next alert comes.
+    class Answers : TextReader
+    {
+        public readonly BlockingCollection<string> Lines = new BlockingCollection<string>();
+
+        public override string ReadLine()
+        {
+            return Lines.Take();
+        }
+    }
+
+    [Fact]
+    public void AlertWhileAnotherDialogIsOpenKeepsBothAlertsApart()
+    {
+        Answers answers = new Answers();
+        Console.SetIn(answers);
+        AlertSender.Send(m_Alerts.Handle, TAG + "|0|http://example.com/first|First|Text|Open|Close");
+        Assert.True(WaitFor(() => Printed.Contains("Dialog: First")), Printed);
+        AlertSender.Send(m_Alerts.Handle, TAG + "|0|http://example.com/second|Second|Text|Open|Close");
+        Assert.True(WaitFor(() => Printed.Contains("Dialog: Second")), Printed);
+        answers.Lines.Add("1");
+        Assert.True(WaitFor(() => Printed.Contains("NavigateToPage")), Printed);
+        answers.Lines.Add("1");
+        Assert.True(WaitFor(() => Printed.Split('\n').Count(l => l.StartsWith("NavigateToPage")) == 2), Printed);
+        Assert.Contains("NavigateToPage ExtensibilityURL http://example.com/first", Printed);
+        Assert.Contains("NavigateToPage ExtensibilityURL http://example.com/second", Printed);
     }
 
     [Fact]
