@@ -150,9 +150,7 @@ namespace MediaCenter.AddIn
                         String alertData = Marshal.PtrToStringAnsi(cds.lpData);
 
                         //Split the Data into individual Strings
-                        string caseSep = "|";
-                        char[] dataDecoder = caseSep.ToCharArray();
-                        m_args = alertData.Split(dataDecoder);
+                        m_args = alertData.Split('|');
 
                         //store the Data to process in the thread which will be createds
                         if(m_args.Length != 0)
